@@ -266,6 +266,7 @@ namespace UOArtifactTimer {
 		}
 
 		private void menuItemQuit_Click(object sender, EventArgs e) {
+			this.Closing -= new System.ComponentModel.CancelEventHandler(this.OnFormClose);
 			Application.Exit();
 		}
 
