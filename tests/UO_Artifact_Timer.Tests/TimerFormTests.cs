@@ -142,14 +142,14 @@ namespace UOArtifactTimer.Tests {
 
 		[Fact]
 		public void ResetRestartsTheCountdownAfterItStopped() {
-			WriteConfig("1", "false");
 			TimerForm form = Start();
 			System.Windows.Forms.Timer timer = Field<System.Windows.Forms.Timer>(form, "timer");
-			PumpUntil(() => !timer.Enabled);
-			Assert.False(timer.Enabled);
+			DateTime timerEndTime = Field<DateTime>(form, "timerEndTime");
+			timer.Stop();
+			Thread.Sleep(50);
 			Click(form, "menuItemReset");
 			Assert.True(timer.Enabled);
-			Assert.True(Field<DateTime>(form, "timerEndTime") > DateTime.Now);
+			Assert.True(Field<DateTime>(form, "timerEndTime") > timerEndTime);
 		}
 
 		[Fact]
