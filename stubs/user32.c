@@ -3,5 +3,5 @@
 extern int GdipDisposeImage(void *image);
 
 int DestroyIcon(void *hIcon) {
-	return hIcon != 0 && GdipDisposeImage(hIcon) == 0;
+	return GdipDisposeImage(hIcon) == 0;
 }

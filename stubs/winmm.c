@@ -9,12 +9,8 @@
 #define SND_MEMORY 0x0004
 #define SND_LOOP 0x0008
 
-static int is_wave(const unsigned char *head) {
-	return memcmp(head, "RIFF", 4) == 0 && memcmp(head + 8, "WAVE", 4) == 0;
-}
-
 int sndPlaySound(const void *sound, unsigned int flags) {
-	unsigned char head[12];
+	unsigned char head[12] = { 0 };
 	unsigned long size;
 	if(sound == NULL) {
 		fprintf(stderr, "winmm stand-in: sound stopped\n");
@@ -28,20 +24,17 @@ int sndPlaySound(const void *sound, unsigned int flags) {
 		if(file == NULL) {
 			return 0;
 		}
-		size = fread(head, 1, sizeof head, file);
-		if(size < sizeof head) {
-			memset(head, 0, sizeof head);
-		}
+		fread(head, 1, sizeof head, file);
 		fseek(file, 0, SEEK_END);
 		size = ftell(file);
 		fclose(file);
 	}
-	if(!is_wave(head)) {
+	if(memcmp(head, "RIFF", 4) != 0 || memcmp(head + 8, "WAVE", 4) != 0) {
 		errno = EINVAL;
 		return 0;
 	}
-	fprintf(stderr, "winmm stand-in: playing %s wave of %lu bytes (async %d, loop %d)\n",
-		(flags & SND_MEMORY) ? "in-memory" : (const char *) sound, size,
+	fprintf(stderr, "winmm stand-in: playing %s, %lu bytes (async %d, loop %d)\n",
+		(flags & SND_MEMORY) ? "wave from memory" : (const char *) sound, size,
 		(flags & SND_ASYNC) != 0, (flags & SND_LOOP) != 0);
 	return 1;
 }
