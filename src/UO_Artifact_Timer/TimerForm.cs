@@ -51,6 +51,7 @@ namespace UOArtifactTimer {
 		private int timerlength = 7;
 		private System.Windows.Forms.MenuItem menuItemRepeat;
 		private string waveFilePath;
+		private static GCHandle soundHandle;
 
 		public TimerForm() {
 			InitializeComponent();
@@ -332,7 +333,12 @@ namespace UOArtifactTimer {
 			byte[] buffer = new byte[(int)str.Length] ;
 			str.Read(buffer, 0, buffer.Length) ;
 			
-			if(!sndPlaySound(buffer, flags | SND_MEMORY)) {
+			// winmm liest den Puffer bei SND_ASYNC noch nach dem Aufruf
+			GCHandle playingHandle = soundHandle;
+			soundHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+			bool played = sndPlaySound(buffer, flags | SND_MEMORY);
+			if(playingHandle.IsAllocated) playingHandle.Free();
+			if(!played) {
 				StringBuilder sb = new StringBuilder(1024);
 				string msg = "Fehler " + Marshal.GetLastWin32Error().ToString() +
 					" beim Abspielen der Wave-Datei '" + resourceFilename + "'";
