@@ -8,7 +8,7 @@ namespace UOArtifactTimer {
 		private Button okButton;
 		private Button cancelButton;
 		internal NumericUpDown numericUpDownMinute;
-		internal NumericUpDown numericUpSecond;
+		internal NumericUpDown numericUpDownSecond;
 		private Label label;
 		private Label label1;
 
@@ -17,7 +17,7 @@ namespace UOArtifactTimer {
 		public SetTimer(int minutes, int seconds) {
 			InitializeComponent();
 			this.numericUpDownMinute.Value = minutes;
-			this.numericUpSecond.Value = seconds;
+			this.numericUpDownSecond.Value = seconds;
 		}
 
 		protected override void Dispose(bool disposing) {
@@ -34,11 +34,11 @@ namespace UOArtifactTimer {
 			this.okButton = new Button();
 			this.cancelButton = new Button();
 			this.numericUpDownMinute = new NumericUpDown();
-			this.numericUpSecond = new NumericUpDown();
+			this.numericUpDownSecond = new NumericUpDown();
 			this.label = new Label();
 			this.label1 = new Label();
 			((System.ComponentModel.ISupportInitialize)(this.numericUpDownMinute)).BeginInit();
-			((System.ComponentModel.ISupportInitialize)(this.numericUpSecond)).BeginInit();
+			((System.ComponentModel.ISupportInitialize)(this.numericUpDownSecond)).BeginInit();
 			this.SuspendLayout();
 			// 
 			// okButton
@@ -68,16 +68,16 @@ namespace UOArtifactTimer {
 			this.numericUpDownMinute.Size = new System.Drawing.Size(40, 20);
 			this.numericUpDownMinute.TabIndex = 3;
 			// 
-			// numericUpSecond
+			// numericUpDownSecond
 			// 
-			this.numericUpSecond.Location = new System.Drawing.Point(80, 32);
-			this.numericUpSecond.Maximum = new decimal(new int[] {60,
+			this.numericUpDownSecond.Location = new System.Drawing.Point(80, 32);
+			this.numericUpDownSecond.Maximum = new decimal(new int[] {60,
 																	 0,
 																	 0,
 																	 0});
-			this.numericUpSecond.Name = "numericUpSecond";
-			this.numericUpSecond.Size = new System.Drawing.Size(40, 20);
-			this.numericUpSecond.TabIndex = 4;
+			this.numericUpDownSecond.Name = "numericUpDownSecond";
+			this.numericUpDownSecond.Size = new System.Drawing.Size(40, 20);
+			this.numericUpDownSecond.TabIndex = 4;
 			// 
 			// label
 			// 
@@ -101,7 +101,7 @@ namespace UOArtifactTimer {
 			this.CancelButton = this.cancelButton;
 			this.ClientSize = new System.Drawing.Size(224, 118);
 			this.ControlBox = false;
-			this.Controls.AddRange(new Control[] {this.numericUpSecond,
+			this.Controls.AddRange(new Control[] {this.numericUpDownSecond,
 													 this.numericUpDownMinute,
 													 this.cancelButton,
 													 this.okButton,
@@ -114,7 +114,7 @@ namespace UOArtifactTimer {
 			this.Text = "Timer einstellen";
 			this.TopMost = true;
 			((System.ComponentModel.ISupportInitialize)(this.numericUpDownMinute)).EndInit();
-			((System.ComponentModel.ISupportInitialize)(this.numericUpSecond)).EndInit();
+			((System.ComponentModel.ISupportInitialize)(this.numericUpDownSecond)).EndInit();
 			this.ResumeLayout(false);
 
 		}

@@ -277,7 +277,7 @@ namespace UOArtifactTimer {
 			DialogResult result = setTimerDialog.ShowDialog();
 			if(result == DialogResult.OK) {
 				ts = new TimeSpan(0, decimal.ToInt32(setTimerDialog.numericUpDownMinute.Value),
-					decimal.ToInt32(setTimerDialog.numericUpSecond.Value));
+					decimal.ToInt32(setTimerDialog.numericUpDownSecond.Value));
 				this.TimerLength = (int)ts.TotalSeconds;
 				ResetTimer();
 				SaveTimerLengthInConfig();

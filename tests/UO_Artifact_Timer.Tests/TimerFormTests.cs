@@ -157,7 +157,7 @@ namespace UOArtifactTimer.Tests {
 			TimerForm form = Start();
 			Answer(delegate(Form dialog) {
 				((NumericUpDown)dialog.Controls["numericUpDownMinute"]).Value = 2;
-				((NumericUpDown)dialog.Controls["numericUpSecond"]).Value = 5;
+				((NumericUpDown)dialog.Controls["numericUpDownSecond"]).Value = 5;
 				((Button)dialog.Controls["okButton"]).PerformClick();
 			});
 			Click(form, "menuItemSetTimer");
