@@ -86,17 +86,16 @@ namespace UOArtifactTimer {
 			this.ts = TimeSpan.FromTicks(this.timerEndTime.Ticks-System.DateTime.Now.Ticks);
 
 			if(this.ts.TotalSeconds > 0d) {
-				DrawIcon((double) ((this.timerlength-this.ts.TotalSeconds)/this.timerlength));
+				DrawIcon((this.timerlength-this.ts.TotalSeconds)/this.timerlength);
 				this.Invalidate();
 
 			} else {
-				System.Windows.Forms.Timer timerParam = this.timer ;
 				DrawIcon(1);
 				this.Invalidate();
 				if(this.menuItemRepeat.Checked) {
 					SetTimerEndTime();
 				} else {
-					timerParam.Stop();
+					this.timer.Stop();
 				}
 				TimerFinished();
 			}
@@ -150,7 +149,7 @@ namespace UOArtifactTimer {
 			float ratio = Math.Min ((this.ClientSize.Width / size.Width), (this.ClientSize.Height / size.Height)) ;
 			Font newFont = new Font(this.Font.FontFamily, ratio * this.Font.SizeInPoints) ;
 			size = g.MeasureString(strZeit, newFont) ;
-			g.DrawString(strZeit, newFont, b, ((float)((this.ClientSize.Width - size.Width)/2)), ((float)((this.ClientSize.Height-size.Height)/2)));
+			g.DrawString(strZeit, newFont, b, (this.ClientSize.Width - size.Width)/2, (this.ClientSize.Height-size.Height)/2);
 
 			g.Dispose() ;
 		}
@@ -309,8 +308,7 @@ namespace UOArtifactTimer {
 			if( async ) flags |= SND_ASYNC ;
 			if( loop ) flags |= SND_LOOP ;
 
-			int x=sndPlaySound(filename,flags);
-			if(x==0) {
+			if(sndPlaySound(filename, flags) == 0) {
 				StringBuilder sb = new StringBuilder(1024);
 				string msg = "Fehler " + Marshal.GetLastWin32Error().ToString() +
 					" beim Abspielen der Wave-Datei '" + filename + "'";
